@@ -25,7 +25,7 @@ public sealed class ApiClient : IApiClient
 
     private static readonly string[] API_BASES = new[]
     {
-        "https://api.launcher.example"
+        Environment.GetEnvironmentVariable("TELNEBEX_API_BASE") ?? "https://api.launcher.example"
     };
 
     private readonly IAppLogger _logger;

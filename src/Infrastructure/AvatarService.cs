@@ -3,7 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using RustX.Identity;
+using AlriNo.Identity;
 using TelneBex.Application.Abstractions;
 
 namespace TelneBex.Infrastructure;

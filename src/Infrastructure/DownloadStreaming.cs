@@ -23,7 +23,7 @@ internal static class DownloadStreaming
     /// The idle timer restarts before every read, so only a gap longer than IdleTimeout aborts, not
     /// a long total transfer.
     /// </summary>
-    public static async Task CopyWithIdleTimeoutAsync(Stream source, Stream destination, Action<int> onChunk)
+    public static async Task CopyWithIdleTimeoutAsync(Stream source, Stream destination, Action<int>? onChunk = null)
     {
         var buffer = new byte[BUFFER_SIZE];
         using var idle = new CancellationTokenSource();

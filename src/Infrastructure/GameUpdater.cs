@@ -114,7 +114,7 @@ namespace TelneBex.Infrastructure
 
 			try
 			{
-				serverDict = await GetServerManifestAsync();
+				serverDict = await GetServerManifestAsync(_api);
 			}
 			catch (Exception ex) when (MirrorFailure.Looks(ex))
 			{
@@ -501,15 +501,15 @@ namespace TelneBex.Infrastructure
 			File.Move(tmpPath, finalPath, overwrite: true);
 		}
 
-		private async Task<Dictionary<string, string>> GetServerManifestAsync()
+		internal static async Task<Dictionary<string, string>> GetServerManifestAsync(IApiClient api)
 		{
 			var args = new List<TelneBex.Domain.UrlArgument>
 			{
 				new TelneBex.Domain.UrlArgument("path", "Manifest.txt"),
-				new TelneBex.Domain.UrlArgument("alt", _api.UseAlt.ToString().ToLower())
+				new TelneBex.Domain.UrlArgument("alt", api.UseAlt.ToString().ToLower())
 			};
 
-			byte[] data = await _api.GetBytesAsync("files/GetGame", args);
+			byte[] data = await api.GetBytesAsync("files/GetGame", args);
 			// Blank lines are dropped here. CRLF splits into \r and \n and yields no empty
 			// entries.
 			string[] lines = System.Text.Encoding.UTF8.GetString(data)

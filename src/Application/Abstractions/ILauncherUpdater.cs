@@ -1,0 +1,6 @@
+namespace TelneBex.Application.Abstractions;
+
+public interface ILauncherUpdater
+{
+    Task CheckUpdateAsync();
+}

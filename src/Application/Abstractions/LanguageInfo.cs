@@ -1,0 +1,3 @@
+namespace TelneBex.Application.Abstractions;
+
+public sealed record LanguageInfo(string Code, string Name);

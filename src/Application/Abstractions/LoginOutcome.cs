@@ -1,0 +1,10 @@
+namespace TelneBex.Application.Abstractions;
+
+public enum LoginOutcome
+{
+    Approved,
+    Denied,
+    Expired,
+    Failed,
+    Cancelled
+}

@@ -1,0 +1,9 @@
+namespace TelneBex.Domain;
+
+public enum GameOperation
+{
+    Idle,
+    Downloading,
+    Updating,
+    Verifying
+}

@@ -1,0 +1,12 @@
+namespace TelneBex.Domain;
+
+public enum GameStatus
+{
+    NotInstalled,
+    Downloading,
+    Updating,
+    VerifyingFiles,
+    NeedsUpdate,
+    ReadyToPlay,
+    Playing
+}

@@ -1,0 +1,6 @@
+namespace TelneBex.Domain;
+
+public sealed class LauncherConfig
+{
+    public string Version { get; set; } = "";
+}

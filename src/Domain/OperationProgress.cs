@@ -1,0 +1,3 @@
+namespace TelneBex.Domain;
+
+public sealed record OperationProgress(int Percent, string Text);

@@ -1,0 +1,3 @@
+namespace TelneBex.Domain;
+
+public sealed record UrlArgument(string Key, string Value);
