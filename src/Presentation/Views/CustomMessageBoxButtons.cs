@@ -1,0 +1,7 @@
+namespace TelneBex.Presentation.Views;
+
+public enum CustomMessageBoxButtons
+{
+    OK,
+    YesNo
+}

@@ -1,0 +1,8 @@
+namespace TelneBex.Presentation.Views;
+
+public enum CustomMessageBoxResult
+{
+    OK,
+    Yes,
+    No
+}
