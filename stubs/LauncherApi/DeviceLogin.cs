@@ -21,9 +21,6 @@ internal sealed class DeviceLogin : IDisposable
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly ConcurrentDictionary<string, PendingLogin> _pending = new();
 
-    /// <summary>SubjectPublicKeyInfo of the key signing the certificates.</summary>
-    public byte[] PublicKey => _key.ExportSubjectPublicKeyInfo();
-
     public (int Status, object Body) Start(JsonElement body, string activateUrl)
     {
         var deviceId = Text(body, "deviceId");

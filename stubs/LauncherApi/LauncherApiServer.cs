@@ -32,9 +32,6 @@ public sealed class LauncherApiServer : IDisposable
 
     public string Prefix { get; }
 
-    /// <summary>SubjectPublicKeyInfo of the key that signs device certificates (new at every start).</summary>
-    public byte[] CertificateKey => _login.PublicKey;
-
     public void Start()
     {
         _listener.Start();

@@ -33,37 +33,7 @@ public sealed class CustomMessageBox : Window
 
         var root = new StackPanel();
 
-        var header = new Grid { Height = 30, Background = new SolidColorBrush(WpfColor.FromRgb(0x31, 0x30, 0x30)) };
-        header.Children.Add(new TextBlock
-        {
-            Text = title.ToUpper(),
-            Foreground = new SolidColorBrush(Colors.White) { Opacity = 0.25 },
-            FontFamily = Font,
-            FontWeight = FontWeights.SemiBold,
-            FontSize = 16,
-            Margin = new Thickness(10, 0, 50, 0),
-            TextTrimming = TextTrimming.CharacterEllipsis,
-            VerticalAlignment = VerticalAlignment.Center
-        });
-        var close = new Button
-        {
-            Content = "✕",
-            Width = 40,
-            Background = new SolidColorBrush(WpfColor.FromRgb(0xCE, 0x42, 0x1F)),
-            Foreground = new SolidColorBrush(WpfColor.FromRgb(37, 37, 37)),
-            BorderThickness = new Thickness(0),
-            FontWeight = FontWeights.Bold,
-            Cursor = System.Windows.Input.Cursors.Hand,
-            HorizontalAlignment = HorizontalAlignment.Right
-        };
-        close.Click += (_, _) => Close();
-        header.Children.Add(close);
-        root.Children.Add(new Border
-        {
-            BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x22, 0x22, 0x22)),
-            BorderThickness = new Thickness(0, 0, 0, 1),
-            Child = header
-        });
+        root.Children.Add(Header(this, title));
 
         var content = new StackPanel { Margin = new Thickness(30, 18, 30, 20) };
         content.Children.Add(new ScrollViewer
@@ -94,15 +64,54 @@ public sealed class CustomMessageBox : Window
         content.Children.Add(buttonRow);
         root.Children.Add(content);
 
-        Content = new Border
-        {
-            Background = new SolidColorBrush(WpfColor.FromArgb(240, 0x31, 0x30, 0x30)),
-            BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x31, 0x30, 0x30)),
-            BorderThickness = new Thickness(2),
-            Child = root
-        };
+        Content = Card(root);
         MouseLeftButtonDown += (_, _) => DragMove();
     }
+
+    /// <summary>The 30px header of the dark dialogs: title at 25% white and a ✕ that closes the window.</summary>
+    internal static Border Header(Window window, string title)
+    {
+        var header = new Grid { Height = 30, Background = new SolidColorBrush(WpfColor.FromRgb(0x31, 0x30, 0x30)) };
+        header.Children.Add(new TextBlock
+        {
+            Text = title.ToUpper(),
+            Foreground = new SolidColorBrush(Colors.White) { Opacity = 0.25 },
+            FontFamily = Font,
+            FontWeight = FontWeights.SemiBold,
+            FontSize = 16,
+            Margin = new Thickness(10, 0, 50, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            VerticalAlignment = VerticalAlignment.Center
+        });
+        var close = new Button
+        {
+            Content = "✕",
+            Width = 40,
+            Background = new SolidColorBrush(WpfColor.FromRgb(0xCE, 0x42, 0x1F)),
+            Foreground = new SolidColorBrush(WpfColor.FromRgb(37, 37, 37)),
+            BorderThickness = new Thickness(0),
+            FontWeight = FontWeights.Bold,
+            Cursor = System.Windows.Input.Cursors.Hand,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        close.Click += (_, _) => window.Close();
+        header.Children.Add(close);
+        return new Border
+        {
+            BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x22, 0x22, 0x22)),
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            Child = header
+        };
+    }
+
+    /// <summary>The dark card with its 2px outline that holds a dialog's content.</summary>
+    internal static Border Card(UIElement child) => new()
+    {
+        Background = new SolidColorBrush(WpfColor.FromArgb(240, 0x31, 0x30, 0x30)),
+        BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x31, 0x30, 0x30)),
+        BorderThickness = new Thickness(2),
+        Child = child
+    };
 
     /// <summary>
     /// Может вызываться из фонового потока: тогда весь вызов переносится в UI-поток.

@@ -43,36 +43,7 @@ public sealed class LoginWindow : Window
 
         var root = new StackPanel();
 
-        var header = new Grid { Height = 30, Background = new SolidColorBrush(WpfColor.FromRgb(0x31, 0x30, 0x30)) };
-        header.Children.Add(new TextBlock
-        {
-            Text = Title.ToUpper(),
-            Foreground = new SolidColorBrush(Colors.White) { Opacity = 0.25 },
-            FontFamily = Font,
-            FontWeight = FontWeights.SemiBold,
-            FontSize = 16,
-            Margin = new Thickness(10, 0, 0, 0),
-            VerticalAlignment = VerticalAlignment.Center
-        });
-        var close = new Button
-        {
-            Content = "✕",
-            Width = 40,
-            Background = new SolidColorBrush(WpfColor.FromRgb(0xCE, 0x42, 0x1F)),
-            Foreground = new SolidColorBrush(WpfColor.FromRgb(37, 37, 37)),
-            BorderThickness = new Thickness(0),
-            FontWeight = FontWeights.Bold,
-            Cursor = System.Windows.Input.Cursors.Hand,
-            HorizontalAlignment = HorizontalAlignment.Right
-        };
-        close.Click += (_, _) => Close();
-        header.Children.Add(close);
-        root.Children.Add(new Border
-        {
-            BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x22, 0x22, 0x22)),
-            BorderThickness = new Thickness(0, 0, 0, 1),
-            Child = header
-        });
+        root.Children.Add(CustomMessageBox.Header(this, Title));
 
         var content = new StackPanel { Margin = new Thickness(30, 18, 30, 20) };
         content.Children.Add(new TextBlock
@@ -114,13 +85,7 @@ public sealed class LoginWindow : Window
         content.Children.Add(buttons);
         root.Children.Add(content);
 
-        Content = new Border
-        {
-            Background = new SolidColorBrush(WpfColor.FromArgb(240, 0x31, 0x30, 0x30)),
-            BorderBrush = new SolidColorBrush(WpfColor.FromRgb(0x31, 0x30, 0x30)),
-            BorderThickness = new Thickness(2),
-            Child = root
-        };
+        Content = CustomMessageBox.Card(root);
         MouseLeftButtonDown += (_, _) => DragMove();
         Loaded += (_, _) => StartAsync();
         Closing += (_, _) => _cts?.Cancel();
