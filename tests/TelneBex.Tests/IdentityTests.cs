@@ -1,10 +1,12 @@
-using System.Security.Cryptography;
+using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 using AlriNo.Identity;
 using Xunit;
 
 namespace TelneBex.Tests;
 
+[Collection("StandIn")]
 public class IdentityTests
 {
     [Fact]
@@ -29,22 +31,31 @@ public class IdentityTests
     }
 
     [Fact]
-    public void Parse_ReadsTheServersCertificate_AndRefusesMalformedOnes()
+    public async Task Parse_ReadsTheCertificateTheServerIssues_AndRefusesMalformedOnes()
     {
-        var payload = Encoding.UTF8.GetBytes(
-            "{\"accountId\":\"acc-7\",\"nick\":\"Sparrow\",\"avatar\":\"0123456789abcdef0123456789abcdef\",\"issuedAt\":1}");
-        using var server = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var raw = Base64Url.Encode(payload) + "." + Base64Url.Encode(server.SignData(payload, HashAlgorithmName.SHA256));
+        StandIn.Reset();
+        StandIn.Write("account.json", "{\"accountId\":\"acc-7\",\"nick\":\"Sparrow\",\"avatar\":\"0123456789abcdef0123456789abcdef\"}");
+        using var http = new HttpClient { BaseAddress = new Uri(StandIn.Server.Prefix) };
+        var start = await Post(http, "Game/Auth/Start",
+            new { deviceId = "dev-1", hostname = "pc", publicKey = Base64Url.Encode(DeviceKey.Generate().PublicKey) });
+        await http.GetStringAsync(start.GetProperty("verificationUrlComplete").GetString());
+        var poll = await Post(http, "Game/Auth/Poll", new { deviceCode = start.GetProperty("deviceCode").GetString(), deviceId = "dev-1" });
 
-        var cert = GameCertificate.Parse(raw)!;
+        var cert = GameCertificate.Parse(poll.GetProperty("deviceCert").GetString()!)!;
 
         Assert.Equal("acc-7", cert.AccountId);
         Assert.Equal("Sparrow", cert.Nick);
         Assert.Equal("0123456789abcdef0123456789abcdef", cert.Avatar);
         Assert.Null(GameCertificate.Parse(""));
-        Assert.Null(GameCertificate.Parse(Base64Url.Encode(payload)));
+        Assert.Null(GameCertificate.Parse("bm9uZQ"));
         Assert.Null(GameCertificate.Parse("not*base64.sig"));
         Assert.Null(GameCertificate.Parse(Base64Url.Encode(Encoding.UTF8.GetBytes("{\"nick\":\"x\"}")) + ".c2ln"));
+    }
+
+    private static async Task<JsonElement> Post(HttpClient http, string endpoint, object body)
+    {
+        using var response = await http.PostAsJsonAsync(endpoint, body);
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     [Fact]
