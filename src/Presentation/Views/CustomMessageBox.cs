@@ -54,12 +54,12 @@ public sealed class CustomMessageBox : Window
         var buttonRow = new StackPanel { Orientation = Orientation.Horizontal };
         if (buttons == CustomMessageBoxButtons.YesNo)
         {
-            buttonRow.Children.Add(MakeButton(loc.Get("BtnYes"), CustomMessageBoxResult.Yes, true, isDefault: true));
-            buttonRow.Children.Add(MakeButton(loc.Get("BtnNo"), CustomMessageBoxResult.No, false, isDefault: false));
+            buttonRow.Children.Add(MakeButton(loc.Get("BtnYes"), CustomMessageBoxResult.Yes, true));
+            buttonRow.Children.Add(MakeButton(loc.Get("BtnNo"), CustomMessageBoxResult.No, false));
         }
         else
         {
-            buttonRow.Children.Add(MakeButton(loc.Get("BtnOk"), CustomMessageBoxResult.OK, true, isDefault: true));
+            buttonRow.Children.Add(MakeButton(loc.Get("BtnOk"), CustomMessageBoxResult.OK, true));
         }
         content.Children.Add(buttonRow);
         root.Children.Add(content);
@@ -139,29 +139,10 @@ public sealed class CustomMessageBox : Window
         return box._result;
     }
 
-    private Button MakeButton(string text, CustomMessageBoxResult result, bool primary, bool isDefault)
+    private Button MakeButton(string text, CustomMessageBoxResult result, bool primary)
     {
-        var button = new Button
-        {
-            Content = new TextBlock
-            {
-                Text = text,
-                Foreground = primary ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White,
-                FontFamily = Font,
-                FontWeight = FontWeights.Bold,
-                FontSize = 16
-            },
-            Background = primary
-                ? new SolidColorBrush(WpfColor.FromRgb(0x5D, 0x72, 0x38))
-                : new SolidColorBrush(WpfColor.FromRgb(0x25, 0x25, 0x25)),
-            BorderThickness = new Thickness(0),
-            Padding = new Thickness(20, 8, 20, 8),
-            Margin = new Thickness(0, 0, 10, 0),
-            MinWidth = 110,
-            Height = 40,
-            IsDefault = isDefault,
-            Cursor = System.Windows.Input.Cursors.Hand
-        };
+        var button = DialogButton(text, primary);
+        button.IsDefault = primary;
         button.Click += (_, _) =>
         {
             _result = result;
@@ -169,4 +150,26 @@ public sealed class CustomMessageBox : Window
         };
         return button;
     }
+
+    /// <summary>A dialog button: green with black text when primary, dark with white text otherwise.</summary>
+    internal static Button DialogButton(string text, bool primary) => new()
+    {
+        Content = new TextBlock
+        {
+            Text = text,
+            Foreground = primary ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White,
+            FontFamily = Font,
+            FontWeight = FontWeights.Bold,
+            FontSize = 16
+        },
+        Background = primary
+            ? new SolidColorBrush(WpfColor.FromRgb(0x5D, 0x72, 0x38))
+            : new SolidColorBrush(WpfColor.FromRgb(0x25, 0x25, 0x25)),
+        BorderThickness = new Thickness(0),
+        Padding = new Thickness(20, 8, 20, 8),
+        Margin = new Thickness(0, 0, 10, 0),
+        MinWidth = 120,
+        Height = 40,
+        Cursor = System.Windows.Input.Cursors.Hand
+    };
 }

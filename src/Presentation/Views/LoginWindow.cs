@@ -76,9 +76,9 @@ public sealed class LoginWindow : Window
         content.Children.Add(_status);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-        _openButton = MakeButton(loc.Get("LoginOpenBrowser"));
+        _openButton = CustomMessageBox.DialogButton(loc.Get("LoginOpenBrowser"), true);
         _openButton.Click += (_, _) => OpenUrl();
-        _retryButton = MakeButton(loc.Get("LoginRetry"));
+        _retryButton = CustomMessageBox.DialogButton(loc.Get("LoginRetry"), true);
         _retryButton.Click += (_, _) => StartAsync();
         buttons.Children.Add(_openButton);
         buttons.Children.Add(_retryButton);
@@ -166,23 +166,4 @@ public sealed class LoginWindow : Window
             // браузер не открылся: код на экране, кнопка позволяет попробовать снова
         }
     }
-
-    private static Button MakeButton(string text) => new()
-    {
-        Content = new TextBlock
-        {
-            Text = text,
-            Foreground = System.Windows.Media.Brushes.Black,
-            FontFamily = Font,
-            FontWeight = FontWeights.Bold,
-            FontSize = 16
-        },
-        Background = new SolidColorBrush(WpfColor.FromRgb(0x5D, 0x72, 0x38)),
-        BorderThickness = new Thickness(0),
-        Padding = new Thickness(20, 8, 20, 8),
-        Margin = new Thickness(0, 0, 10, 0),
-        MinWidth = 120,
-        Height = 40,
-        Cursor = System.Windows.Input.Cursors.Hand
-    };
 }
