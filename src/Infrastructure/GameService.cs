@@ -70,8 +70,8 @@ public sealed class GameService(
 
         _installPath = installPath;
         RecomputePaths();
-        // Forces the state back to Idle. ChangeInstallPathAsync also calls this, so it would clear
-        // an operation still in progress.
+        // Forces the state back to Idle. ChangeInstallPathAsync calls this only while no operation
+        // runs.
         EndOperation();
         await CheckUpdateCheck();
     }
@@ -86,6 +86,12 @@ public sealed class GameService(
     public async Task ChangeInstallPathAsync(string newInstallPath)
     {
         if (string.IsNullOrWhiteSpace(newInstallPath)) return;
+        // The updater writes into the current folder, so the path stays while an operation runs.
+        if (CurrentOperation != GameOperation.Idle)
+        {
+            ShowBusyMessage();
+            return;
+        }
 
         var gameInstalled =
             !string.IsNullOrEmpty(_gamePath) && Directory.Exists(_gamePath) && File.Exists(_gamePathExe);

@@ -108,6 +108,38 @@ public class GameJobsTests
     }
 
     [Fact]
+    public async Task ChangeFolder_IsRefusedWhileAnInstallOrVerifyRuns()
+    {
+        // The mirror-switch question comes while the operation still runs; the player picks a folder then.
+        StandIn.Reset();
+        using var fresh = new StandInLauncher("R2");
+        await fresh.Game.InitAsync();
+        Directory.Delete(StandIn.PathOf("r2"), true);
+        var during = GameStatus.NotInstalled;
+        fresh.Dialogs.OnConfirm = () =>
+        {
+            _ = fresh.Game.ChangeInstallPathAsync(fresh.Folder("Other"));
+            during = fresh.Game.GetStatus();
+        };
+        await fresh.Game.InstallAsync();
+        Assert.Equal(GameStatus.Downloading, during);
+        Assert.Equal(fresh.Folder("Game"), fresh.Config.GameInstallPath);
+        Assert.Contains(("DlgBusyTitle", "DlgBusyMsg"), fresh.Dialogs.Infos);
+
+        StandIn.Reset();
+        using var launcher = await StandInLauncher.InstalledAsync("R2");
+        var oldGame = launcher.GameDir;
+        Directory.Delete(StandIn.PathOf("r2"), true);
+        var pending = Task.CompletedTask;
+        launcher.Dialogs.OnConfirm = () => pending = launcher.Game.ChangeInstallPathAsync(launcher.Folder("Moved"));
+        await launcher.Game.VerifyAsync();
+        await pending;
+        Assert.Equal(["DlgMirrorSwitchTitle"], launcher.Dialogs.Confirms);
+        Assert.Contains(("DlgBusyTitle", "DlgBusyMsg"), launcher.Dialogs.Infos);
+        Assert.True(File.Exists(Path.Combine(oldGame, "RustX.exe")));
+    }
+
+    [Fact]
     public async Task DeleteAndResetSaves_RefuseWhatTheyMustNotTouch()
     {
         StandIn.Reset();

@@ -2,13 +2,17 @@ using TelneBex.Application.Abstractions;
 
 namespace TelneBex.Tests;
 
-/// <summary>Records Info and Confirm calls; Confirm answers ConfirmAnswer, PickFolder gives Folder.</summary>
+/// <summary>
+/// Records Info and Confirm calls; Confirm runs OnConfirm once, then answers ConfirmAnswer;
+/// PickFolder gives Folder.
+/// </summary>
 public sealed class StandInDialogs : IDialogService
 {
     public List<(string Title, string Message)> Infos { get; } = new();
     public List<string> Confirms { get; } = new();
     public bool ConfirmAnswer { get; set; } = true;
     public string? Folder { get; set; }
+    public Action? OnConfirm { get; set; }
 
     public IEnumerable<string> InfoTitles => Infos.Select(i => i.Title);
 
@@ -17,6 +21,9 @@ public sealed class StandInDialogs : IDialogService
     public bool Confirm(string title, string message)
     {
         Confirms.Add(title);
+        var onConfirm = OnConfirm;
+        OnConfirm = null;
+        onConfirm?.Invoke();
         return ConfirmAnswer;
     }
 
