@@ -34,14 +34,16 @@ public sealed class SplashScreen
 
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
-        // Waits at most 2 seconds for the window; startup goes on even if the splash thread never
-        // signals.
+        // Waits at most 2 seconds for the window; startup goes on while the splash thread is still
+        // building it, and Close waits for it.
         _ready.Wait(2000);
     }
 
     public void Close()
     {
-        // Clears the field first so a second Close is a no-op.
+        // Waits for the splash thread to finish building the window, so a window that took longer
+        // than Show's wait is still closed. Clears the field first so a second Close is a no-op.
+        _ready.Wait();
         var w = _window;
         _window = null;
         if (w == null) return;

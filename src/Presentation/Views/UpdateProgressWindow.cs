@@ -70,6 +70,7 @@ public class UpdateProgressWindow : Window
             FontWeight = FontWeights.Bold,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(10, 0, 0, 0),
+            HorizontalAlignment = HorizontalAlignment.Left,
             Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255)) { Opacity = 0.25 },
             FontFamily = new System.Windows.Media.FontFamily("RobotoCondensed")
         };
@@ -97,7 +98,8 @@ public class UpdateProgressWindow : Window
         headerButtons.Children.Add(closeBtn);
         headerContent.Children.Add(headerButtons);
         // The title and the buttons share one Grid cell. The title is added last so it is drawn
-        // above, and the button panel is right-aligned so the two do not overlap.
+        // above; it is left-aligned and the button panel right-aligned, so the title does not
+        // cover the close button.
         headerContent.Children.Add(titleText);
         header.Child = headerContent;
         rootPanel.Children.Add(header);
