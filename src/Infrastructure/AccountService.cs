@@ -238,7 +238,7 @@ public sealed class AccountService : IAccountService
     {
         using var content = new StringContent(JsonSerializer.Serialize(body),
             Encoding.UTF8, "application/json");
-        return await _api.ClientLitle.PostAsync(_api.UrlBuild(endpoint), content, ct);
+        return await _api.ClientLittle.PostAsync(_api.UrlBuild(endpoint), content, ct);
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ public sealed class ApiClient : IApiClient
         get;
     }
 
-    public HttpClient ClientLitle
+    public HttpClient ClientLittle
     {
         get;
     }
@@ -70,16 +70,16 @@ public sealed class ApiClient : IApiClient
         _logger = logger;
         _config = config;
         // Short requests get a 30 s timeout; large downloads use ClientBig below.
-        ClientLitle = new HttpClient(new AuthHeaderHandler(authTokenProvider)
+        ClientLittle = new HttpClient(new AuthHeaderHandler(authTokenProvider)
         {
             InnerHandler = new HttpClientHandler()
         })
         {
             Timeout = TimeSpan.FromSeconds(30)
         };
-            ClientLitle.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64)");
-            ClientLitle.DefaultRequestHeaders.Accept.ParseAdd("*/*");
-            ClientLitle.DefaultRequestHeaders.ConnectionClose = false;
+            ClientLittle.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64)");
+            ClientLittle.DefaultRequestHeaders.Accept.ParseAdd("*/*");
+            ClientLittle.DefaultRequestHeaders.ConnectionClose = false;
 
             ClientBig = new HttpClient(new AuthHeaderHandler(authTokenProvider)
         {
@@ -143,7 +143,7 @@ public sealed class ApiClient : IApiClient
                 {
                     Log("PING: " + pingUrl);
 
-                    using var response = await ClientLitle.GetAsync(pingUrl);
+                    using var response = await ClientLittle.GetAsync(pingUrl);
 
                     Log($"PING RESPONSE: {response.StatusCode}");
 
@@ -185,7 +185,7 @@ public sealed class ApiClient : IApiClient
             {
                 Log("GET: " + url);
 
-                using var response = await ClientLitle.GetAsync(url);
+                using var response = await ClientLittle.GetAsync(url);
 
                 var content = await response.Content.ReadAsStringAsync();
 
@@ -314,7 +314,7 @@ public sealed class ApiClient : IApiClient
                 // Range is inclusive, so 0..262143 asks for exactly 256 KB.
                 request.Headers.Range = new RangeHeaderValue(0, PROBE_BYTES - 1);
 
-                using var response = await ClientLitle.SendAsync(
+                using var response = await ClientLittle.SendAsync(
                     request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
 
                 if (RateLimit.Is(response))

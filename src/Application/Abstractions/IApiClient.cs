@@ -6,7 +6,7 @@ public interface IApiClient
 {
     HttpClient ClientBig { get; }
 
-    HttpClient ClientLitle { get; }
+    HttpClient ClientLittle { get; }
 
     bool UseAlt { get; }
 
