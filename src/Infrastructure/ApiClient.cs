@@ -48,7 +48,7 @@ public sealed class ApiClient : IApiClient
     /// Volatile because the base can be switched by a background Ping while other threads build
     /// URLs.
     /// </summary>
-    private volatile string _apiBody = API_BASES[0];
+    private volatile string _apiBase = API_BASES[0];
 
     private Task<bool>? _startupBaseSelect;
 
@@ -104,7 +104,7 @@ public sealed class ApiClient : IApiClient
             if (string.IsNullOrWhiteSpace(endPoint))
                 throw new ArgumentException("Endpoint cannot be null or empty.", nameof(endPoint));
 
-            var full = JoinUrl(_apiBody, endPoint);
+            var full = JoinUrl(_apiBase, endPoint);
 
             if (arguments != null && arguments.Any())
             {
@@ -153,12 +153,12 @@ public sealed class ApiClient : IApiClient
                         continue;
                     }
 
-                    if (_apiBody != baseUrl)
+                    if (_apiBase != baseUrl)
                     {
                         Log("API: переключаюсь на " + baseUrl);
                     }
 
-                    _apiBody = baseUrl;
+                    _apiBase = baseUrl;
                     return true;
                 }
                 catch (Exception ex)
