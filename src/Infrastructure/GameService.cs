@@ -73,7 +73,7 @@ public sealed class GameService(
         // Forces the state back to Idle. ChangeInstallPathAsync calls this only while no operation
         // runs.
         EndOperation();
-        await CheckUpdateCheck();
+        await CheckForUpdateAsync();
     }
 
     public void SetInstallPath(string path)
@@ -143,7 +143,7 @@ public sealed class GameService(
 
         // Runs on both success and failure, so the needs-update flag matches whichever folder is
         // current.
-        await CheckUpdateCheck();
+        await CheckForUpdateAsync();
     }
 
     private static string GetDefaultInstallPath()
@@ -281,7 +281,7 @@ public sealed class GameService(
     {
         // Refreshes the server config first, so a version change since the last check blocks the
         // launch.
-        await CheckUpdateCheck();
+        await CheckForUpdateAsync();
         if (_needUpdate)
         {
             dialogs.Info(loc.Get("DlgUpdateTitle"), string.Format(loc.Get("DlgNeedGameUpdate"), _actualConfig.Version));
@@ -378,7 +378,7 @@ public sealed class GameService(
             return;
         }
 
-        var succes = false;
+        var success = false;
         try
         {
             // Only asks for a folder when no install path is set at all. Cancelling the picker
@@ -409,7 +409,7 @@ public sealed class GameService(
             }
 
             await updater.DownloadAndInstallAsync(_installPath, GameName, progress);
-            succes = true;
+            success = true;
         }
         catch (MirrorFailureReportedException)
         {
@@ -430,7 +430,7 @@ public sealed class GameService(
 
         // Shortcuts and success messages come after EndOperation, so the service is already idle
         // while the dialogs are open.
-        if (succes)
+        if (success)
         {
             var launcherExePath = Environment.ProcessPath;
             CreateDesktopShortcutNative("xLauncher", launcherExePath);
@@ -457,7 +457,7 @@ public sealed class GameService(
             return;
         }
 
-        var succes = false;
+        var success = false;
         try
         {
             await api.EnsureStorageInitializedAsync();
@@ -465,11 +465,11 @@ public sealed class GameService(
             progress?.Report(new OperationProgress(0, "проверка данных..."));
 
             var files = await updater.GenerateManifestAsync(_gamePath, progress);
-            // An empty manifest ends the update without the success message. CheckUpdateCheck
+            // An empty manifest ends the update without the success message. CheckForUpdateAsync
             // still runs afterwards.
             if (files.Length == 0) return;
 
-            succes = await updater.UpdateAsync(files, _gamePath, progress);
+            success = await updater.UpdateAsync(files, _gamePath, progress);
         }
         catch (Exception ex)
         {
@@ -482,8 +482,8 @@ public sealed class GameService(
 
         // Re-reads the versions even after a failure, so NeedsUpdate reflects what is actually on
         // disk.
-        await CheckUpdateCheck();
-        if (succes)
+        await CheckForUpdateAsync();
+        if (success)
         {
             notify.Notify(loc.Get("NotifyUpdatedTitle"), loc.Get("NotifyUpdatedMsg"));
             dialogs.Info(loc.Get("DlgSuccessTitle"), string.Format(loc.Get("DlgUpdated"), _installPath));
@@ -517,7 +517,7 @@ public sealed class GameService(
             EndOperation();
         }
 
-        await CheckUpdateCheck();
+        await CheckForUpdateAsync();
         if (success)
         {
             notify.Notify(loc.Get("NotifyVerifiedTitle"), loc.Get("NotifyVerifiedMsg"));
@@ -628,7 +628,7 @@ public sealed class GameService(
     }
 
     // обновление информации об игре
-    private async Task CheckUpdateCheck()
+    private async Task CheckForUpdateAsync()
     {
         try
         {
