@@ -99,12 +99,12 @@ public sealed class SystemCheckWindow : Window
         {
             // Each warning becomes a bullet title line with its message indented 12 below it, and
             // a 10px gap before the next warning.
-            var card2 = new StackPanel
+            var warningCard = new StackPanel
             {
                 Margin = new Thickness(0, 0, 0, 10)
             };
 
-            card2.Children.Add(new TextBlock
+            warningCard.Children.Add(new TextBlock
             {
                 Text = "• " + w.Title,
                 Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xD0, 0x9B, 0x42)),
@@ -113,7 +113,7 @@ public sealed class SystemCheckWindow : Window
                 FontSize = 14,
                 TextWrapping = TextWrapping.Wrap
             });
-            card2.Children.Add(new TextBlock
+            warningCard.Children.Add(new TextBlock
             {
                 Text = w.Message,
                 Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255)) { Opacity = 0.75 },
@@ -123,7 +123,7 @@ public sealed class SystemCheckWindow : Window
                 Margin = new Thickness(12, 2, 0, 0)
             });
 
-            content.Children.Add(card2);
+            content.Children.Add(warningCard);
         }
 
         // Чекбокс «больше не показывать»

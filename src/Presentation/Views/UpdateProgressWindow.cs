@@ -114,7 +114,7 @@ public class UpdateProgressWindow : Window
         Grid.SetRow(content, 1);
 
         // Главный текст — крупный, светлый, жирный.
-        var percentText = new TextBlock
+        var mainText = new TextBlock
         {
             Text = _progressText,
             Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#D7D7D7"),
@@ -165,7 +165,7 @@ public class UpdateProgressWindow : Window
             TextAlignment = TextAlignment.Center
         };
 
-        content.Children.Add(percentText);
+        content.Children.Add(mainText);
         content.Children.Add(progressPanel);
         content.Children.Add(statusText);
         rootPanel.Children.Add(content);
