@@ -638,11 +638,11 @@ namespace TelneBex.Infrastructure
 
 		private static string GetRelativePath(string basePath, string fullPath)
 		{
-			var pathUriRaw = new Uri(AppendDirectorySeparatorChar(Path.GetFullPath(basePath)));
+			var baseUri = new Uri(AppendDirectorySeparatorChar(Path.GetFullPath(basePath)));
 			var fileUri = new Uri(Path.GetFullPath(fullPath));
 			// MakeRelativeUri percent-escapes characters such as spaces, and UnescapeDataString
 			// turns %20 back into a space.
-			return Uri.UnescapeDataString(pathUriRaw.MakeRelativeUri(fileUri).ToString().Replace('/', Path.DirectorySeparatorChar));
+			return Uri.UnescapeDataString(baseUri.MakeRelativeUri(fileUri).ToString().Replace('/', Path.DirectorySeparatorChar));
 		}
 
 		private static bool IsInsideFolder(string basePath, string candidatePath)
