@@ -120,8 +120,7 @@ public partial class MainWindowViewModel : ObservableObject
         // cannot be read, the error text is shown instead.
         if (status != GameStatus.NotInstalled && status != GameStatus.Downloading)
         {
-            string? version = null;
-            if (!_game.TryGetInstalledVersion(out version))
+            if (!_game.TryGetInstalledVersion(out var version))
                 return _loc.Get("StatusError");
 
             return $"RustX v{version}";
