@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using TelneBex.Application.Abstractions;
+using TelneBex.Domain;
 
 namespace TelneBex.Infrastructure
 {
@@ -78,10 +79,10 @@ namespace TelneBex.Infrastructure
 				string.Format(_loc.Get("DlgMirrorSwitched"), other));
 		}
 
-		public async Task<bool> VerifyAndRepairAsync(string extractPath, IProgress<TelneBex.Domain.OperationProgress> progress = null)
+		public async Task<bool> VerifyAndRepairAsync(string extractPath, IProgress<OperationProgress> progress = null)
 		{
-			if (!System.IO.Directory.Exists(extractPath)) return false;
-			progress?.Report(new TelneBex.Domain.OperationProgress(0, "Сканирование файлов..."));
+			if (!Directory.Exists(extractPath)) return false;
+			progress?.Report(new OperationProgress(0, "Сканирование файлов..."));
 			string[] localManifest = await GenerateManifestAsync(extractPath, progress);
 			return await BringToManifestAsync(ParseManifest(localManifest), extractPath, "Восстановление", progress);
 		}
@@ -91,7 +92,7 @@ namespace TelneBex.Infrastructure
 		/// RateLimitedException.
 		/// </summary>
 		private async Task<bool> BringToManifestAsync(Dictionary<string, string> localDict, string extractPath,
-			string opLabel, IProgress<TelneBex.Domain.OperationProgress> progress)
+			string opLabel, IProgress<OperationProgress> progress)
 		{
 			try
 			{
@@ -108,7 +109,7 @@ namespace TelneBex.Infrastructure
 		}
 
 		private async Task<bool> BringToManifestCoreAsync(Dictionary<string, string> localDict, string extractPath,
-			string opLabel, IProgress<TelneBex.Domain.OperationProgress> progress)
+			string opLabel, IProgress<OperationProgress> progress)
 		{
 			Dictionary<string, string> serverDict;
 
@@ -162,7 +163,7 @@ namespace TelneBex.Infrastructure
 
 			if (filesToDownload.Count == 0)
 			{
-				progress?.Report(new TelneBex.Domain.OperationProgress(100, opLabel + " завершено"));
+				progress?.Report(new OperationProgress(100, opLabel + " завершено"));
 				return true;
 			}
 
@@ -220,12 +221,12 @@ namespace TelneBex.Infrastructure
 				return false;
 			}
 
-			progress?.Report(new TelneBex.Domain.OperationProgress(100, opLabel + " завершено"));
+			progress?.Report(new OperationProgress(100, opLabel + " завершено"));
 			return true;
 		}
 
 		// Первый вход/смена папки: качается готовый zip целиком и раскатывается в папку игры.
-		public async Task DownloadAndInstallAsync(string extractPath, string gameName, IProgress<TelneBex.Domain.OperationProgress> progress = null)
+		public async Task DownloadAndInstallAsync(string extractPath, string gameName, IProgress<OperationProgress> progress = null)
 		{
 			string tempZipPath = Path.Combine(Path.GetTempPath(), gameName + ".zip");
 			string partPath = tempZipPath + ".part";
@@ -251,7 +252,7 @@ namespace TelneBex.Infrastructure
 			// never opened as an archive.
 			File.Move(partPath, tempZipPath, overwrite: true);
 
-			progress?.Report(new TelneBex.Domain.OperationProgress(100, "Установка..."));
+			progress?.Report(new OperationProgress(100, "Установка..."));
 
 			string gamePath = Path.Combine(extractPath, gameName);
 			string backupPath = gamePath + ".bak";
@@ -266,7 +267,7 @@ namespace TelneBex.Infrastructure
 			{
 				await Task.Run(() =>
 				{
-					using (var archive = System.IO.Compression.ZipFile.OpenRead(tempZipPath))
+					using (var archive = ZipFile.OpenRead(tempZipPath))
 					{
 						int total = archive.Entries.Count;
 						int processed = 0;
@@ -287,7 +288,7 @@ namespace TelneBex.Infrastructure
 								Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
 								entry.ExtractToFile(fullPath, overwrite: true);
 								processed++;
-								progress?.Report(new TelneBex.Domain.OperationProgress(
+								progress?.Report(new OperationProgress(
 									total == 0 ? 100 : (processed * 100 / total),
 									"Установка..."));
 							}
@@ -322,7 +323,7 @@ namespace TelneBex.Infrastructure
 			}
 		}
 
-		public async Task<bool> UpdateAsync(string[] localManifest, string extractPath, IProgress<TelneBex.Domain.OperationProgress> progress = null)
+		public async Task<bool> UpdateAsync(string[] localManifest, string extractPath, IProgress<OperationProgress> progress = null)
 		{
 			return await BringToManifestAsync(ParseManifest(localManifest), extractPath, "Обновление", progress);
 		}
@@ -397,7 +398,7 @@ namespace TelneBex.Infrastructure
 		/// Скачивает URL во временный .part с докачкой и прогрессом: до MaxAttempts попыток,
 		/// на 429 — ожидание по бюджету без расхода попытки.
 		/// </summary>
-		private async Task DownloadToFileWithRetryAsync(string builtUrl, string partPath, IProgress<TelneBex.Domain.OperationProgress> progress, string phase)
+		private async Task DownloadToFileWithRetryAsync(string builtUrl, string partPath, IProgress<OperationProgress> progress, string phase)
 		{
 			// The budget is local, so each call starts with a fresh OPERATION_BUDGET.
 			Exception last = null;
@@ -408,7 +409,7 @@ namespace TelneBex.Infrastructure
 			{
 				try
 				{
-					await TelneBex.Infrastructure.DownloadStreaming.DownloadResumableAsync(_api.ClientBig, builtUrl, partPath,
+					await DownloadStreaming.DownloadResumableAsync(_api.ClientBig, builtUrl, partPath,
 						(total, have) => tracker.StartFile(total, have),
 						r => tracker.Advance(r));
 
@@ -418,13 +419,13 @@ namespace TelneBex.Infrastructure
 				catch (RateLimitedException e)
 				{
 					// Ждём по бюджету; эта попытка не засчитывается.
-					await rateBudget.WaitAsync(e, m => _logger.Log("DOWNLOAD", System.IO.Path.GetFileName(partPath) + ": " + m));
+					await rateBudget.WaitAsync(e, m => _logger.Log("DOWNLOAD", Path.GetFileName(partPath) + ": " + m));
 					attempt--;
 				}
 				catch (Exception ex)
 				{
 					last = ex;
-					LogAttemptFailure(System.IO.Path.GetFileName(partPath), attempt, ex);
+					LogAttemptFailure(Path.GetFileName(partPath), attempt, ex);
 					if (attempt < MaxAttempts)
 						await Task.Delay(TimeSpan.FromMilliseconds(500 * attempt));
 				}
@@ -444,10 +445,10 @@ namespace TelneBex.Infrastructure
 			// Свопим только после проверки SHA256.
 			string tmpPath = localFilePath + ".tmp";
 
-			var args = new List<TelneBex.Domain.UrlArgument>
+			var args = new List<UrlArgument>
 			{
-				new TelneBex.Domain.UrlArgument("path", relativePath),
-				new TelneBex.Domain.UrlArgument("alt", _api.UseAlt.ToString().ToLower())
+				new UrlArgument("path", relativePath),
+				new UrlArgument("alt", _api.UseAlt.ToString().ToLower())
 			};
 			string builtUrl = _api.UrlBuild("files/GetGame", args);
 
@@ -456,7 +457,7 @@ namespace TelneBex.Infrastructure
 				Directory.CreateDirectory(tmpDir);
 
 			// Будет ли запрос докачкой с длины уже лежащего частичного файла, решает DownloadResumableAsync.
-			bool resumed = await TelneBex.Infrastructure.DownloadStreaming.DownloadResumableAsync(_api.ClientBig, builtUrl, tmpPath,
+			bool resumed = await DownloadStreaming.DownloadResumableAsync(_api.ClientBig, builtUrl, tmpPath,
 				(total, have) => tracker.StartFile(total, have),
 				r => tracker.Advance(r));
 			// Сервер поддерживает докачку — одной строкой, максимум на один файл за сеанс.
@@ -503,10 +504,10 @@ namespace TelneBex.Infrastructure
 
 		internal static async Task<Dictionary<string, string>> GetServerManifestAsync(IApiClient api)
 		{
-			var args = new List<TelneBex.Domain.UrlArgument>
+			var args = new List<UrlArgument>
 			{
-				new TelneBex.Domain.UrlArgument("path", "Manifest.txt"),
-				new TelneBex.Domain.UrlArgument("alt", api.UseAlt.ToString().ToLower())
+				new UrlArgument("path", "Manifest.txt"),
+				new UrlArgument("alt", api.UseAlt.ToString().ToLower())
 			};
 
 			byte[] data = await api.GetBytesAsync("files/GetGame", args);
@@ -542,7 +543,7 @@ namespace TelneBex.Infrastructure
 		{
 			// Preserved launcher files are never stale, even when missing from the server list.
 			return localDict.Keys
-				.Where(key => !serverDict.ContainsKey(key) && !TelneBex.Domain.GameFiles.IsPreserved(key))
+				.Where(key => !serverDict.ContainsKey(key) && !GameFiles.IsPreserved(key))
 				.ToList();
 		}
 
@@ -577,7 +578,7 @@ namespace TelneBex.Infrastructure
 				// GetRelativePath не возвращает завершающий '\' на папках — а служебные префиксы заканчиваются
 				// на '\', поэтому дописываем его, чтобы папка сопоставилась с префиксом.
 				string asFolder = relative.EndsWith("\\") ? relative : relative + "\\";
-				if (TelneBex.Domain.GameFiles.IsPreserved(asFolder)) continue;
+				if (GameFiles.IsPreserved(asFolder)) continue;
 
 				try
 				{
@@ -591,7 +592,7 @@ namespace TelneBex.Infrastructure
 			}
 		}
 
-		public async Task<string[]> GenerateManifestAsync(string gamePath, IProgress<TelneBex.Domain.OperationProgress> progress = null)
+		public async Task<string[]> GenerateManifestAsync(string gamePath, IProgress<OperationProgress> progress = null)
 		{
 			if (!Directory.Exists(gamePath)) return Array.Empty<string>();
 			var manifests = new List<string>();
@@ -604,7 +605,7 @@ namespace TelneBex.Infrastructure
 				if (file.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) { processedFiles++; continue; }
 				string relativePath = GetRelativePath(gamePath, file);
 				// Служебные файлы лаунчера — не часть игры, в манифест не входят.
-				if (TelneBex.Domain.GameFiles.IsPreserved(relativePath)) { processedFiles++; continue; }
+				if (GameFiles.IsPreserved(relativePath)) { processedFiles++; continue; }
 				// Hashing runs on the thread pool so large files do not block the calling thread.
 				string hash = await Task.Run(() => ComputeSHA256(file));
 				manifests.Add(relativePath + ":" + hash);
@@ -612,7 +613,7 @@ namespace TelneBex.Infrastructure
 				// Skipped files still count toward processedFiles, so the percentage reaches 100.
 				// For example, 3 of 8 gives 37 through integer division.
 				int progressPercentage = totalFiles == 0 ? 100 : processedFiles * 100 / totalFiles;
-				progress?.Report(new TelneBex.Domain.OperationProgress(progressPercentage, $"Проверка файлов: {progressPercentage}% ({processedFiles}/{totalFiles})"));
+				progress?.Report(new OperationProgress(progressPercentage, $"Проверка файлов: {progressPercentage}% ({processedFiles}/{totalFiles})"));
 			}
 			return manifests.ToArray();
 		}
