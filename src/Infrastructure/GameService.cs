@@ -603,7 +603,7 @@ public sealed class GameService(
         }
 
         // Resolves to the Saves subfolder inside the game folder.
-        var savesPath = Path.Combine(_gamePath, @"Saves\".TrimEnd('\\'));
+        var savesPath = Path.Combine(_gamePath, "Saves");
         if (!Directory.Exists(savesPath))
         {
             dialogs.Info(loc.Get("DlgResetSavesTitle"), loc.Get("DlgResetSavesEmpty"));
